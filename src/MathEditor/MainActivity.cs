@@ -1,0 +1,69 @@
+using System;
+using System.Threading.Tasks;
+using Android;
+using Android.App;
+using Android.Content;
+using Android.Content.PM;
+using Android.Gms.Common.Apis;
+using Android.Gms.Common.Data;
+using Android.OS;
+using Android.Text.Style;
+using Android.Views;
+using Android.Widget;
+using Microsoft.Maui.ApplicationModel;
+using Caldarix.MathEditor.Source.Helpers;
+using Microsoft.Extensions.DependencyInjection;
+using Caldarix.MAUI.Controls;
+using Android.Text;
+using Microsoft.Maui.Controls;
+using Firebase;
+using Plugin.InAppBilling;
+
+namespace Caldarix.MathEditor;
+
+/// <summary>
+/// Opens https links to the host deeplink.example; AutoVerify asks Android to verify the app for
+/// that host.
+/// </summary>
+[IntentFilter(new string[] { "android.intent.action.VIEW" },
+   AutoVerify = true,
+   Categories = new string[] {
+                "android.intent.category.DEFAULT",
+                "android.intent.category.BROWSABLE" },
+   DataScheme = "https",
+   DataHost = "deeplink.example")]
+[Activity(Theme = "@style/Maui.SplashTheme", MainLauncher = true, ConfigurationChanges = ConfigChanges.ScreenSize | ConfigChanges.Orientation | ConfigChanges.UiMode | ConfigChanges.ScreenLayout | ConfigChanges.SmallestScreenSize | ConfigChanges.Density, Exported = true, LaunchMode = LaunchMode.SingleTop)]
+public class MainActivity : MauiAppCompatActivity
+{
+	// SingleTop sends links that arrive while the activity is on top here instead of creating a
+	// new activity.
+	protected override void OnNewIntent(Android.Content.Intent? intent)
+	{
+		base.OnNewIntent(intent);
+		var url = intent?.Data?.ToString();
+		if (url is not null)
+		{
+			// The link is handled off the main thread, so App code that reacts to it runs on a
+			// background thread.
+			Task.Run(() => HandleAppLink(url));
+
+		}
+	}
+
+	static void HandleAppLink(string url)
+	{
+		// RelativeOrAbsolute accepts any parseable string; bad input is dropped without error.
+		var success = Uri.TryCreate(url, UriKind.RelativeOrAbsolute, out Uri result);
+		if (success)
+		{
+			// Dispatch the URL to the .NET runtime
+			Microsoft.Maui.Controls.Application.Current?.SendOnAppLinkRequestReceived(result);
+		}
+	}
+
+	public void OnConnectionSuspended(int cause)
+	{
+		// handle connection suspended
+		System.Console.WriteLine("Connection Suspended: {0}", cause);
+	}
+}

@@ -1,0 +1,99 @@
+using Microsoft.Extensions.Configuration;
+using Caldarix.MAUI;
+using Caldarix.MAUI.Controls;
+using Caldarix.MathEditor.Contracts;
+using Caldarix.MathEditor.Controls.Handlers;
+using Caldarix.MathEditor.Customizations;
+using Caldarix.MathEditor.Effects;
+using Caldarix.MathEditor.Services;
+using CommunityToolkit.Maui.Storage;
+using System.Threading.Tasks;
+using Firebase;
+using Microsoft.Maui.Storage;
+using Microsoft.Maui.Hosting;
+using Microsoft.Extensions.Logging;
+using Microsoft.Maui.LifecycleEvents;
+using Microsoft.Maui.Controls.Hosting;
+using Android.App;
+using Android.Gms.Common.Apis;
+using Android.Gms.Common.Data;
+using Android.OS;
+using Android.Text.Style;
+using Android.Views;
+using Android.Widget;
+using Microsoft.Maui.ApplicationModel;
+using Caldarix.MathEditor.Source.Helpers;
+using Microsoft.Extensions.DependencyInjection;
+using Android.Text;
+using Microsoft.Maui.Controls;
+using Microsoft.Maui;
+using CommunityToolkit.Maui;
+using CommunityToolkit.Maui.Media;
+
+namespace Caldarix.MathEditor;
+
+public static class MauiProgram
+{
+	/// <summary>
+	/// Same link dispatch as in MainActivity, used for the link that launched the activity.
+	/// </summary>
+	private static void HandleAppLink(string url)
+	{
+		var success = Uri.TryCreate(url, UriKind.RelativeOrAbsolute, out Uri result);
+		if (success)
+		{
+			// Dispatch the URL to the .NET runtime
+			Microsoft.Maui.Controls.Application.Current?.SendOnAppLinkRequestReceived(result);
+		}
+	}
+
+	public static MauiApp CreateMauiApp()
+	{
+		return MauiApp.CreateBuilder()
+			.UseMauiApp<App>()
+			.UseMauiCommunityToolkit()
+			.ConfigureFonts(delegate (IFontCollection fonts)
+			{
+				fonts.AddFont("MyCustomFont.ttf", "MyCustomFont");
+				fonts.AddFont("LatinModernMath-Regular.ttf", "LatinModernMath");
+				fonts.AddFont("OpenSans-Regular.ttf", "OpenSansRegular");
+				fonts.AddFont("OpenSans-Semibold.ttf", "OpenSansSemibold");
+			})
+			.ConfigureLifecycleEvents(delegate (ILifecycleBuilder events)
+			{
+				events.AddAndroid(delegate (IAndroidLifecycleBuilder android)
+				{
+					// A link that started the app comes in through the launch intent, while later
+					// links go to OnNewIntent; both paths must dispatch.
+					android.OnCreate(delegate (Activity activity, Bundle? bundle)
+					{
+						string? action = activity.Intent?.Action;
+						var url = activity.Intent?.Data?.ToString();
+						// Only VIEW intents carry links; a normal launcher start has no data and
+						// is skipped.
+						if (action == "android.intent.action.VIEW" && url is not null)
+						{
+							Task.Run(() => HandleAppLink(url));
+						}
+						// Firebase is set up on every activity creation, after the link dispatch
+						// task has been queued.
+						Firebase.FirebaseApp.InitializeApp(activity);
+					});
+				});
+			})
+			.ConfigureMauiHandlers(delegate (IMauiHandlersCollection handlers)
+			{
+				handlers.AddHandler(typeof(CustomEditor), typeof(CustomEditorHandler));
+				handlers.AddHandler<CustomButton, CustomButtonHandler>();
+				// CustomScrollView needs this handler so its IsScrollEnabled reaches the native
+				// view.
+				handlers.AddHandler<CustomScrollView, CustomScrollHandler>();
+				handlers.AddHandler<EditorPage, KeyboardViewHandler>();
+			})
+			.ConfigureEffects(delegate (IEffectsBuilder effects)
+			{
+				effects.Add<TouchEffect, TouchPlatformEffect>();
+			})
+			.Build();
+	}
+}
