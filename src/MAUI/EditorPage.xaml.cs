@@ -1,20 +1,15 @@
-using CommunityToolkit.Maui.Storage;
 using Caldarix.Core.Editor;
 using Caldarix.Core.Editor.Keyboards;
 using Caldarix.Core.Rendering;
 using Caldarix.Core.Rendering.Font;
 using Caldarix.MathEditor.Commands;
 using Caldarix.MathEditor.Contracts;
-using Caldarix.MathEditor.Helpers;
-using Caldarix.MathEditor.Models;
 using Caldarix.MathEditor.Pages;
 using Caldarix.MathEditor.Services;
 using Caldarix.MathEditor.ViewModels;
 using Caldarix.MathEditor.Views;
 using Caldarix.MAUI.Controls;
 using Caldarix.MAUI.Enums;
-using Caldarix.MAUI.Extensions;
-using Caldarix.MAUI.Utils;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.Controls.Internals;
 using SkiaSharp;
@@ -33,8 +28,6 @@ using Android.Content.PM;
 using Android.Net;
 using System.IO;
 using Android.OS;
-using AndroidX.Core.Content.Resources;
-using AndroidX.Lifecycle;
 #elif IOS
 using CoreGraphics;
 using UIKit;
@@ -187,25 +180,25 @@ public partial class EditorPage : ContentPage
 
                 switch (menuItemSelected.MenuItemsActionType)
                 {
-                    case MenuItemsActionType.CopyImageToClipboardClicked:
+                    case MenuItemsActionType.CopyImageToClipboard:
                         await editorView.ToolbarItem_CopyImageToClipboard_Clicked();
                         break;
-                    case MenuItemsActionType.SaveToGalleryPngClicked:
+                    case MenuItemsActionType.SavePngToGallery:
                         await editorView.ToolbarItem_Save_ToGallery_Clicked(ImageType.Png);
                         break;
-                    case MenuItemsActionType.SaveToGalleryJpgClicked:
+                    case MenuItemsActionType.SaveJpgToGallery:
                         await editorView.ToolbarItem_Save_ToGallery_Clicked(ImageType.Jpg);
                         break;
-                    case MenuItemsActionType.ShareJpgClicked:
+                    case MenuItemsActionType.ShareJpg:
                         await editorView.ToolbarItem_Share_Jpg_Clicked();
                         break;
-                    case MenuItemsActionType.SharePngClicked:
+                    case MenuItemsActionType.SharePng:
                         await editorView.ToolbarItem_Share_Png_Clicked();
                         break;
-                    case MenuItemsActionType.CopyLatexToClipboard:
+                    case MenuItemsActionType.CopyLaTeXToClipboard:
                         await editorView.CopyLatexToClipboard();
                         break;
-                    case MenuItemsActionType.WolframAlfa:
+                    case MenuItemsActionType.WolframAlpha:
                         await editorView.SeeResultsInWolframAlpha();
                         break;
                     case MenuItemsActionType.SaveCaldarix:
@@ -226,6 +219,11 @@ public partial class EditorPage : ContentPage
         };
 
         BindingContext = this;
+
+        if (Application.Current is Caldarix.MathEditor.App app)
+        {
+            app.OnSleeped += App_OnSleeped;
+        }
 
         if (DeviceInfo.Current.Platform == DevicePlatform.Android)
         {

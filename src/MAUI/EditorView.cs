@@ -2,17 +2,13 @@ using CommunityToolkit.Maui.Core;
 using CommunityToolkit.Maui.Core.Platform;
 using CommunityToolkit.Maui.Media;
 using Caldarix.Core.Editor;
-using Caldarix.Core.Editor.Enumerations;
 using Caldarix.Core.Editor.Keyboards;
 using Caldarix.Core.SkiaSharp;
-using Caldarix.Core.SkiaSharp.Extensions;
 using Caldarix.Core.Structures;
-using Caldarix.Core.Utility;
 using System.Diagnostics;
 using System.Drawing;
 using System.Globalization;
 using Caldarix.MathEditor.Contracts;
-using Caldarix.MathEditor.Exceptions;
 using Caldarix.MathEditor.Utils;
 using Microsoft.ML;
 using Microsoft.Maui.Graphics;
@@ -32,25 +28,15 @@ using Caldarix.Core.Rendering;
 using Caldarix.Core.Rendering.Enumerations;
 using Caldarix.MAUI.Enums;
 using Caldarix.MAUI.Controls;
-using Caldarix.Core.Info.Enumerations;
 using Microsoft.Maui.Platform;
 using System.Diagnostics.CodeAnalysis;
-using Caldarix.Core.Editor.Exceptions;
 using Caldarix.MathEditor;
 using Caldarix.Core.Editor.ML.Wrapper;
-using Caldarix.Core.Rendering.Display.Font.Strategies;
-using Caldarix.Core.SkiaSharp.Platforms.Apple.Storage;
-using Caldarix.Core.SkiaSharp.RenderEngine.RenderableObjects;
-using Caldarix.Core.Rendering.Engine;
 using Caldarix.Core.Serialization.DTOs;
-using Caldarix.Core.Serialization.Deserializers;
-using Caldarix.Core.Serialization.Mappers;
-using Caldarix.Core.SkiaSharp.Painters;
 using Caldarix.MathEditor.Effects;
 using Caldarix.MathEditor.Utils;
 using Microsoft.ML.Data;
 using Caldarix.Core.Rendering.Font;
-using Caldarix.MathEditor.Constants;
 
 namespace Caldarix.MAUI;
 
@@ -683,6 +669,8 @@ public class EditorView : ContentView
         TestKeyboard();
 
         LoadPredictionEngine();
+
+        InitBlinkingCaret(_viewModel);
 
 
 

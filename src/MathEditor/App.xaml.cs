@@ -7,7 +7,6 @@ using Caldarix.MAUI;
 using SkiaSharp;
 using Microsoft.Extensions.DependencyInjection;
 using Application = Microsoft.Maui.Controls.Application;
-using CommunityToolkit.Maui.Views;
 using CommunityToolkit.Maui.Media;
 using System.Web;
 using System.Runtime.CompilerServices;
@@ -100,6 +99,7 @@ public partial class App : Application
 	protected override void OnSleep()
 	{
 		base.OnSleep();
+		OnSleeped?.Invoke();
 	}
 
 	protected override void OnStart()

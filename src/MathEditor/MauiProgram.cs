@@ -3,10 +3,8 @@ using Caldarix.MAUI;
 using Caldarix.MAUI.Controls;
 using Caldarix.MathEditor.Contracts;
 using Caldarix.MathEditor.Controls.Handlers;
-using Caldarix.MathEditor.Customizations;
 using Caldarix.MathEditor.Effects;
 using Caldarix.MathEditor.Services;
-using CommunityToolkit.Maui.Storage;
 using System.Threading.Tasks;
 using Firebase;
 using Microsoft.Maui.Storage;
@@ -15,20 +13,14 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Maui.LifecycleEvents;
 using Microsoft.Maui.Controls.Hosting;
 using Android.App;
-using Android.Gms.Common.Apis;
-using Android.Gms.Common.Data;
 using Android.OS;
-using Android.Text.Style;
-using Android.Views;
-using Android.Widget;
 using Microsoft.Maui.ApplicationModel;
-using Caldarix.MathEditor.Source.Helpers;
 using Microsoft.Extensions.DependencyInjection;
-using Android.Text;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui;
 using CommunityToolkit.Maui;
 using CommunityToolkit.Maui.Media;
+using SkiaSharp.Views.Maui.Controls.Hosting;
 
 namespace Caldarix.MathEditor;
 
@@ -49,9 +41,10 @@ public static class MauiProgram
 
 	public static MauiApp CreateMauiApp()
 	{
-		return MauiApp.CreateBuilder()
+		var builder = MauiApp.CreateBuilder()
 			.UseMauiApp<App>()
 			.UseMauiCommunityToolkit()
+			.UseSkiaSharp()
 			.ConfigureFonts(delegate (IFontCollection fonts)
 			{
 				fonts.AddFont("MyCustomFont.ttf", "MyCustomFont");
@@ -83,17 +76,22 @@ public static class MauiProgram
 			})
 			.ConfigureMauiHandlers(delegate (IMauiHandlersCollection handlers)
 			{
+#if !ANDROID_STANDIN
 				handlers.AddHandler(typeof(CustomEditor), typeof(CustomEditorHandler));
 				handlers.AddHandler<CustomButton, CustomButtonHandler>();
 				// CustomScrollView needs this handler so its IsScrollEnabled reaches the native
 				// view.
 				handlers.AddHandler<CustomScrollView, CustomScrollHandler>();
+#endif
 				handlers.AddHandler<EditorPage, KeyboardViewHandler>();
 			})
 			.ConfigureEffects(delegate (IEffectsBuilder effects)
 			{
+#if !ANDROID_STANDIN
 				effects.Add<TouchEffect, TouchPlatformEffect>();
-			})
-			.Build();
+#endif
+			});
+		builder.Services.RegisterServices().RegisterViewModels();
+		return builder.Build();
 	}
 }

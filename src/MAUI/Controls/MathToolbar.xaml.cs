@@ -1,6 +1,4 @@
-using CommunityToolkit.Maui.Views;
 
-using Caldarix.Core;
 using Caldarix.Core.Rendering;
 using Caldarix.Core.Rendering.Font;
 using Caldarix.MathEditor.Contracts;

@@ -10,7 +10,7 @@ public class ExceptionLoggingService : IExceptionLoggingService
     private const string TableName = "Exceptions";
 
     private readonly string SasToken = Preferences.Default.Get<string>("SasToken", "", null);
-    private readonly string _uriString = "https://tablestore.example/Exceptions";
+    private readonly string _uriString = Preferences.Default.Get<string>("TablesUrl", "https://tablestore.example", null) + "/Exceptions";
     private readonly IDeviceInfoService _deviceInfoService;
 
     private TableClient? _tableClient;

@@ -16,7 +16,7 @@ public class LibraryService : ILibraryService
     private const string TableName = "PublicLibrary";
 
     private readonly string SasToken = Preferences.Default.Get<string>("SasToken", "", null);
-    private readonly string _uriString = "https://tablestore.example/PublicLibrary";
+    private readonly string _uriString = Preferences.Default.Get<string>("TablesUrl", "https://tablestore.example", null) + "/PublicLibrary";
     private readonly IDeviceInfoService _deviceInfoService;
 
     private TableClient? _tableClient;
@@ -95,7 +95,7 @@ public class LibraryService : ILibraryService
 
         using (MemoryStream mStream = new MemoryStream(imageData))
         {
-            IImage image = PlatformImage.FromStream(mStream);
+            Microsoft.Maui.Graphics.IImage image = PlatformImage.FromStream(mStream);
 
             if (image != null)
             {

@@ -12,7 +12,7 @@ public class NotProCountService : INotProCountService
     private const string TableName = "NotPro";
 
     private readonly string SasToken = Preferences.Default.Get<string>("SasToken", "", null);
-    private readonly string _uriString = "https://tablestore.example/NotPro";
+    private readonly string _uriString = Preferences.Default.Get<string>("TablesUrl", "https://tablestore.example", null) + "/NotPro";
     private readonly IDeviceInfoService _deviceInfoService;
 
     private TableClient? _tableClient;

@@ -12,7 +12,7 @@ public class SettingsService : ISettingsService
     private const string TableName = "Settings";
 
     private readonly string SasToken = Preferences.Default.Get<string>("SasToken", "", null);
-    private readonly string _uriString = "https://tablestore.example/Settings";
+    private readonly string _uriString = Preferences.Default.Get<string>("TablesUrl", "https://tablestore.example", null) + "/Settings";
     private readonly IDeviceInfoService _deviceInfoService;
 
     private readonly Dictionary<string, bool> _savedSettings = new Dictionary<string, bool>();

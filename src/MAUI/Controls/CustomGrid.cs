@@ -1,0 +1,5 @@
+namespace Caldarix.MAUI.Controls;
+
+public class CustomGrid : Grid
+{
+}
