@@ -122,9 +122,13 @@ public sealed class Phone
 	{
 		var display = StandInDevice.Display;
 		var screen = new Rect(0, 0, display.Width / display.Density, display.Height / display.Density);
-		if (Window?.Page is IView page)
-			Place(page, screen);
-		if (TopPageOnLoop() is IView top && top != Window?.Page)
+		if (Window?.Page is not Page page)
+			return;
+		// The pages on screen have platform views: their alerts and prompts show at once.
+		foreach (var shown in page.Navigation.NavigationStack.Append(page))
+			shown.IsPlatformEnabled = true;
+		Place(page, screen);
+		if (TopPageOnLoop() is IView top && top != page)
 			Place(top, screen);
 	}
 
@@ -325,11 +329,16 @@ public sealed class Phone
 		effect.OnTouchAction(canvas, new TouchActionEventArgs(id, type, at, type != TouchActionType.Released));
 	});
 
+	// Two fingers go down together, then spread (scale > 1) or close.
 	void Pinch(double scale)
 	{
 		var canvas = Canvas;
-		var pinch = (IPinchGestureController)canvas.GestureRecognizers.OfType<PinchGestureRecognizer>().FirstOrDefault()
-			?? throw new InvalidOperationException("no pinch: put two fingers down first");
+		if (!canvas.GestureRecognizers.OfType<PinchGestureRecognizer>().Any())
+		{
+			Touch(TouchActionType.Pressed, new Point(20, 20), 1);
+			Touch(TouchActionType.Pressed, new Point(80, 80), 2);
+		}
+		var pinch = (IPinchGestureController)canvas.GestureRecognizers.OfType<PinchGestureRecognizer>().First();
 		var origin = new Point(0.5, 0.5);
 		pinch.SendPinchStarted(canvas, origin);
 		pinch.SendPinch(canvas, scale, origin);
