@@ -906,7 +906,8 @@ public class EditorView : ContentView
 
     /// <summary>
     /// This is a one-shot timer that re-arms itself every 600 ms, so ticks never overlap. The caret
-    /// is toggled on the UI thread, and only while no selection is active.
+    /// is toggled on the UI thread, and only while no selection is active and the hidden editor has
+    /// focus (each redraw clears the AI suggestions shown while another entry is used).
     /// </summary>
     private void InitBlinkingCaret(MathKeyboard viewModel)
     {
@@ -917,7 +918,7 @@ public class EditorView : ContentView
             {
                 Dispatcher.Dispatch(() =>
                 {
-                    if (viewModel.ShowCaret)
+                    if (viewModel.ShowCaret && _entry.IsFocused)
                     {
                         viewModel.Caret = viewModel.Caret.HasValue
                             ? null

@@ -45,7 +45,8 @@ public sealed class Phone
 	public Page TopPage => UiLoop.Run(() => Window.Page is NavigationPage nav ? nav.CurrentPage : Window.Page);
 	public EditorPage Editor => UiLoop.Run(() => (EditorPage)((NavigationPage)Window.Page).RootPage);
 	public EditorView EditorView => UiLoop.Run(() => (EditorView)Editor.Content);
-	public string LaTeX => UiLoop.Run(() => Find<MathToolbar>(Editor).Single().ViewModel.LaTeX);
+	public MathKeyboard Keyboard => UiLoop.Run(() => Find<MathToolbar>(Editor).Single().ViewModel);
+	public string LaTeX => UiLoop.Run(() => Keyboard.LaTeX);
 	public SKCanvasView Canvas => UiLoop.Run(() => Find<SKCanvasView>(Editor).Single());
 
 	Phone(string dataFolder) => DataFolder = dataFolder;
@@ -245,6 +246,9 @@ public sealed class Phone
 				UiLoop.Run(() =>
 				{
 					var input = FindInput(parts[0]);
+					// One input has the focus at a time.
+					foreach (var other in Find<InputView>(TopPageOnLoop()).Where(e => e.IsFocused))
+						((IView)other).IsFocused = false;
 					((IView)input).IsFocused = true;
 					input.Text = parts.Length > 1 ? parts[1] : "";
 					((IView)input).IsFocused = false;
@@ -333,11 +337,9 @@ public sealed class Phone
 	void Pinch(double scale)
 	{
 		var canvas = Canvas;
-		if (!canvas.GestureRecognizers.OfType<PinchGestureRecognizer>().Any())
-		{
-			Touch(TouchActionType.Pressed, new Point(20, 20), 1);
-			Touch(TouchActionType.Pressed, new Point(80, 80), 2);
-		}
+		foreach (var (finger, at) in new[] { (1, new Point(20, 20)), (2, new Point(80, 80)) })
+			if (!canvas.GestureRecognizers.OfType<PinchGestureRecognizer>().Any())
+				Touch(TouchActionType.Pressed, at, finger);
 		var pinch = (IPinchGestureController)canvas.GestureRecognizers.OfType<PinchGestureRecognizer>().First();
 		var origin = new Point(0.5, 0.5);
 		pinch.SendPinchStarted(canvas, origin);
