@@ -142,7 +142,7 @@ public sealed class JobTests
 		Phone.Do("type X");
 		Assert.Equal("aXbcd", Phone.LaTeX);
 		Phone.Do("down 45 25");
-		Phone.Do("wait 700");
+		Phone.Do("wait 900");
 		Phone.Do("up 45 25");
 		Phone.Do("type Y");
 		Assert.Equal(5, Phone.LaTeX.Length);
