@@ -9,10 +9,11 @@ export AZURITE_ACCOUNTS="caldarix:Y2FsZGFyaXgtc3RhbmRpbi10YWJsZS1rZXktMjAyNiE="
 up() { (exec 3<>/dev/tcp/127.0.0.1/10002) 2>/dev/null; }
 if ! up; then
   node_modules/.bin/azurite-table --tableHost 127.0.0.1 --inMemoryPersistence --silent --disableTelemetry \
-    --location "$(mktemp -d)" </dev/null >/dev/null 2>&1 &
+    </dev/null >/dev/null 2>&1 &
   azurite=$!
   trap 'kill $azurite 2>/dev/null || true' EXIT
   for _ in $(seq 100); do up && break; sleep 0.2; done
+  up || { echo "Azurite did not start on 127.0.0.1:10002" >&2; exit 1; }
 fi
 case "${1:-test}" in
   test) dotnet test Caldarix.slnx ;;
