@@ -58,7 +58,14 @@ public sealed class Phone
 		var settings = Path.Combine(StandInDevice.DataFolder, "settings.json");
 		if (!File.Exists(settings))
 			File.Copy(Path.Combine(AppContext.BaseDirectory, "settings.json"), settings);
-		SeedLibrary();
+		try
+		{
+			SeedLibrary();
+		}
+		catch (RequestFailedException e)
+		{
+			Console.Error.WriteLine("The table server does not answer (start the app with ./run.sh start): " + e.Message.Split('\n')[0]);
+		}
 		var phone = new Phone(StandInDevice.DataFolder);
 		UiLoop.UnhandledException += e => phone._log.AppendLine("error: " + e.Message);
 		phone.Launch(link is null ? new Intent(Intent.ActionMain) : new Intent(Intent.ActionView, Android.Net.Uri.Parse(link)));
@@ -133,8 +140,18 @@ public sealed class Phone
 			Place(top, screen);
 	}
 
+	static readonly HashSet<ScrollView> Scrollers = [];
+
 	static void Place(IView view, Rect frame)
 	{
+		// A scroll view's platform view scrolls as asked, within its content, and reports when it is done.
+		if (view is ScrollView scroller && Scrollers.Add(scroller))
+			scroller.ScrollToRequested += (sender, e) => UiLoop.Post(() =>
+			{
+				scroller.SetScrolledPosition(Math.Clamp(e.ScrollX, 0, Math.Max(0, scroller.ContentSize.Width - scroller.Width)),
+					Math.Clamp(e.ScrollY, 0, Math.Max(0, scroller.ContentSize.Height - scroller.Height)));
+				scroller.SendScrollFinished();
+			});
 		view.Measure(frame.Width, frame.Height);
 		view.Arrange(frame);
 		if (view is ICrossPlatformLayout layout)
@@ -382,7 +399,8 @@ public sealed class Phone
 			if (clip is not null)
 				s.AppendLine("clipboard: " + clip);
 			foreach (var intent in StandInDevice.StartedActivities)
-				s.AppendLine("started: " + intent);
+				s.AppendLine("started: " + intent + (intent.Extras?.Get(Intent.ExtraIntent) is Intent inner
+					? $" -> {inner} {inner.Type} {inner.Extras?.Get(Intent.ExtraStream)}" : ""));
 			foreach (var file in StandInDevice.GalleryFiles)
 				s.AppendLine("gallery: " + file);
 			foreach (var (name, parameters) in StandInDevice.AnalyticsEvents)

@@ -10,7 +10,8 @@ Console.WriteLine("        link URL | home | back | sleep | resume | wait MS | q
 Console.Write(phone.Screen());
 while (Console.ReadLine() is { } line)
 {
-	if (!Console.IsInputRedirected) { } else Console.WriteLine("> " + line);
+	if (Console.IsInputRedirected)
+		Console.WriteLine("> " + line);
 	try
 	{
 		if (!phone.Do(line))
