@@ -167,6 +167,8 @@ public sealed class JobTests
 		Phone.Do("type x+1");
 		Menu("Copy LaTeX to clipboard");
 		Assert.Equal("x+1", StandInDevice.Clipboard.PrimaryClip.GetItemAt(0).Text);
+		Menu("Copy image to clipboard");
+		Assert.EndsWith("/output.png", StandInDevice.Clipboard.PrimaryClip.GetItemAt(0).Uri.ToString());
 		Menu("Share formula image.png");
 		var share = (Intent)StandInDevice.StartedActivities[^1].Extras.Get(Intent.ExtraIntent);
 		Assert.Equal("image/png", share.Type);
