@@ -11,7 +11,7 @@ if ! up; then
   node_modules/.bin/azurite-table --tableHost 127.0.0.1 --inMemoryPersistence --silent --disableTelemetry \
     </dev/null >/dev/null 2>&1 &
   azurite=$!
-  trap 'kill $azurite 2>/dev/null || true' EXIT
+  trap 'kill $azurite 2>/dev/null; wait $azurite 2>/dev/null || true' EXIT
   for _ in $(seq 100); do up && break; sleep 0.2; done
   up || { echo "Azurite did not start on 127.0.0.1:10002" >&2; exit 1; }
 fi

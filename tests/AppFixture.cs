@@ -15,6 +15,8 @@ public sealed class AppFixture
 
 	public AppFixture()
 	{
+		for (var i = 0; i < 30 && Phone.Dialogs.Count == 0; i++)
+			Phone.Settle(100);
 		StartDialog = Phone.Dialogs.FirstOrDefault();
 		if (StartDialog is not null)
 			Phone.Do("answer Dismiss");

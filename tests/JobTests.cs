@@ -206,7 +206,7 @@ public sealed class JobTests
 		Phone.Do("tap Go to pro*");
 		Assert.Equal("Terms of paid subscription", Dialog);
 		Phone.Do("answer Go to pro*");
-		Phone.Settle(800);
+		Phone.Settle(1000);
 		Assert.Equal("Go to pro*", UiLoop.Run(() => Phone.Editor.IsProUser));
 		Phone.Do("type 123456789012345678901");
 		Assert.Equal("12345678901234567890", Phone.LaTeX);
@@ -215,7 +215,7 @@ public sealed class JobTests
 		StandInStore.ApproveNextPurchase();
 		Phone.Do("tap Go to pro*");
 		Phone.Do("answer Go to pro*");
-		Phone.Settle(800);
+		Phone.Settle(1000);
 		Assert.Equal("Pro user", UiLoop.Run(() => Phone.Editor.IsProUser));
 		Assert.False(UiLoop.Run(() => Phone.TopPage.ToolbarItems[1].IsEnabled));
 		Phone.Do("type 1");
