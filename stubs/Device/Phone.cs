@@ -18,7 +18,6 @@ using Caldarix.MAUI.Controls;
 using Caldarix.MAUI.ViewModels;
 using Caldarix.Stubs;
 using CommunityToolkit.Maui.Media;
-using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Controls.Internals;
