@@ -177,6 +177,11 @@ public sealed class JobTests
 		Menu("Save .jpg to gallery");
 		Phone.Do("answer formula1");
 		Assert.EndsWith("formula1.jpg", StandInDevice.GalleryFiles[^1]);
+		Assert.Equal([0xFF, 0xD8], File.ReadAllBytes(StandInDevice.GalleryFiles[^1])[..2]);
+		Menu("Save .png to gallery");
+		Phone.Do("answer formula2");
+		Assert.EndsWith("formula2.png", StandInDevice.GalleryFiles[^1]);
+		Assert.Equal([0x89, (byte)'P', (byte)'N', (byte)'G'], File.ReadAllBytes(StandInDevice.GalleryFiles[^1])[..4]);
 		Assert.Contains(("MenuItemSelected", "SaveJpgToGallery"), StandInDevice.AnalyticsEvents.Select(e => (e.Name, e.Parameters.GetString("MenuItemSelected"))));
 		Menu("See results in WolframAlpha");
 		Assert.Equal("https://www.wolframalpha.com/input/?i=x%2b1", Assert.IsType<WolframAlphaPage>(Phone.TopPage).Url);

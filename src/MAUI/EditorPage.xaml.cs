@@ -378,7 +378,7 @@ public partial class EditorPage : ContentPage
                     var imageUri = resolver.Insert(MediaStore.Images.Media.ExternalContentUri, contentValues);
                     using var stream = resolver.OpenOutputStream(imageUri);
                     var images = BitmapFactory.DecodeByteArray(data, 0, data.Length);
-                    images.Compress(Bitmap.CompressFormat.Png, 100, stream);
+                    images.Compress(imageType == ImageType.Jpg ? Bitmap.CompressFormat.Jpeg : Bitmap.CompressFormat.Png, 100, stream);
                 }
                 else
                 {
