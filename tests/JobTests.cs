@@ -1,9 +1,12 @@
 using Android.Content;
 using Caldarix.Core.Editor;
+using Caldarix.MathEditor.Contracts;
 using Caldarix.MathEditor.Views;
 using Caldarix.MAUI;
 using Caldarix.Stubs;
 using CommunityToolkit.Maui.Media;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Maui;
 using Microsoft.Maui.Controls;
 using Plugin.InAppBilling;
 using SkiaSharp;
@@ -174,6 +177,14 @@ public sealed class JobTests
 		Assert.Equal("image/png", share.Type);
 		var png = File.ReadAllBytes(Android.App.Application.Context.ContentResolver.FileOf((Android.Net.Uri)share.Extras.Get(Intent.ExtraStream)));
 		Assert.Equal([0x89, (byte)'P', (byte)'N', (byte)'G'], png[..4]);
+		// An export that cannot be written is reported, and the app goes on.
+		var blocked = Directory.CreateDirectory(Path.Combine(StandInDevice.DataFolder, "storage/Android/data", StandInDevice.PackageName, "files/Temp/output.jpg"));
+		Menu("Share formula image.jpg");
+		for (var i = 0; i < 20 && Dialog is null; i++)
+			Phone.Settle(100);
+		blocked.Delete();
+		Assert.Equal("Error", Dialog);
+		Phone.Do("answer Close");
 		Menu("Save .jpg to gallery");
 		Phone.Do("answer formula1");
 		Assert.EndsWith("formula1.jpg", StandInDevice.GalleryFiles[^1]);
@@ -193,12 +204,16 @@ public sealed class JobTests
 	}
 
 	[Fact]
-	public void J09_LibraryInsertsAPublicFormula()
+	public async Task J09_LibraryInsertsAPublicFormula()
 	{
 		Phone.Do("tap Library");
 		var rows = UiLoop.Run(() => Caldarix.Device.Phone.Find<CollectionView>(Phone.TopPage).Single().ItemsSource
 			.Cast<Caldarix.MathEditor.Entities.LibraryEntity>().ToList());
 		Assert.True(rows.Count >= 2);
+		// The table is read without holding the caller (the UI loop) until the rows arrive.
+		var all = UiLoop.Run(() => IPlatformApplication.Current.Services.GetRequiredService<ILibraryService>().GetAll());
+		Assert.False(all.IsCompleted);
+		Assert.Equal(rows.Count, (await all).Count);
 		var row = rows.FindIndex(r => r.Title == "Pythagorean theorem") + 1;
 		Phone.Do($"insert {row}");
 		Assert.IsType<EditorPage>(Phone.TopPage);

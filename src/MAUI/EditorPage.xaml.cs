@@ -265,7 +265,7 @@ public partial class EditorPage : ContentPage
         catch (Exception e)
         {
            await _exceptionLoggingService.AddLogging("exportimage", e.ToString());
-            throw;
+            await this.DisplayAlert("Error", e.Message, null, "Close");
         }
     }
 
@@ -273,6 +273,7 @@ public partial class EditorPage : ContentPage
     {
         _adCounter++;
 
+#if ANDROID
         switch (actionType)
         {
             case ActionType.CopyToClipboard:
@@ -389,7 +390,7 @@ public partial class EditorPage : ContentPage
                         Directory.CreateDirectory(_outputDir);
                     }
 
-                    var path = $"{_outputDir}/formula_{Guid.NewGuid()}.{imageType.ToString().ToLower()}";
+                    var path = $"{_outputDir}/{System.IO.Path.GetFileName(fileName)}.{imageType.ToString().ToLower()}";
                     File.WriteAllBytes(path, data);
                 }
                 break;
@@ -397,6 +398,7 @@ public partial class EditorPage : ContentPage
             default:
                 break;
         }
+#endif
     }
 
     public int REQUEST_FOLDER_PERMISSION { get; private set; }

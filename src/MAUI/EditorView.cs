@@ -174,8 +174,8 @@ public class EditorView : ContentView
 
                     // ignoreMissingColumns lets the engine be built even when the loaded schema
                     // lacks columns declared on CommandPrediction. _predictionEngine stays null
-                    // until this line runs, so a Predict call that arrives earlier, or after a
-                    // failed load, throws.
+                    // until this line runs, so Predict ignores input that arrives earlier, or after
+                    // a failed load.
                     _predictionEngine = mlContext.Model.CreatePredictionEngine<CommandInput, CommandPrediction>(model,
                         ignoreMissingColumns: true);
                 }
@@ -956,7 +956,7 @@ public class EditorView : ContentView
             {
                 view.PaintSurface -= MathView_PaintSurface;
                 var measure = viewModel.Measure;
-                var snapshot = e.Surface.Snapshot();
+                using var snapshot = e.Surface.Snapshot();
 
                 var skEncodedImageFormat = SKEncodedImageFormat.Png;
 
@@ -980,10 +980,10 @@ public class EditorView : ContentView
                 // make indent of 20px around Image 
                 var r = new SKRectI(20, 20, (int)measure.Width + 40, (int)measure.Height + 40);
 
-                var image = snapshot.Subset(r);
+                using var image = snapshot.Subset(r);
 
                 //start performance measure
-                var bm = SKBitmap.FromImage(image);
+                using var bm = SKBitmap.FromImage(image);
                 int count = bm.Pixels.Length;
                 int ratio = r.Width / bm.Width;
 
@@ -1000,7 +1000,8 @@ public class EditorView : ContentView
                 Console.WriteLine($"bitmap stowatch time: {stopWatch.ElapsedMilliseconds}");
                 //end performance measure
 
-                var encoded = image.Subset(new SKRectI(boundingBox.X, boundingBox.Y, boundingBox.X + boundingBox.Width, boundingBox.Y + boundingBox.Height)).Encode(skEncodedImageFormat, 100);
+                using var cropped = image.Subset(new SKRectI(boundingBox.X, boundingBox.Y, boundingBox.X + boundingBox.Width, boundingBox.Y + boundingBox.Height));
+                var encoded = cropped.Encode(skEncodedImageFormat, 100);
 
                 _taskCompletionSourceImageCaptured.SetResult(encoded);
                 SnapshotCaptured?.Invoke(encoded.ToArray(), imageType, actionType);
@@ -1096,7 +1097,7 @@ public class EditorView : ContentView
     {
         if (!await _speechToText.RequestPermissions(cancellationToken))
         {
-            await _displayMyPrompt("Permission required", "Permission not granted", null, "Ok");
+            await _displayMyAlert("Permission required", "Permission not granted", null, "Ok");
             return;
         }
 
@@ -1130,12 +1131,13 @@ public class EditorView : ContentView
     }
 
     /// <summary>
-    /// Input that is null, empty or shorter than 3 characters is ignored. The length is checked
-    /// before trimming, so "  a" passes the check and then becomes "a".
+    /// Input that is null, empty or shorter than 3 characters is ignored, and so is any input while
+    /// no prediction engine is loaded. The length is checked before trimming, so "  a" passes the
+    /// check and then becomes "a".
     /// </summary>
     private void Predict(string input)
     {
-        if (string.IsNullOrEmpty(input) || input.Length<3)
+        if (string.IsNullOrEmpty(input) || input.Length<3 || _predictionEngine is null)
         {
             return;
         }

@@ -36,9 +36,9 @@ public class MainActivity : MauiAppCompatActivity
 		var url = intent?.Data?.ToString();
 		if (url is not null)
 		{
-			// The link is handled off the main thread, so App code that reacts to it runs on a
-			// background thread.
-			Task.Run(() => HandleAppLink(url));
+			// The link is handled on the main thread after this callback returns, so App code that
+			// reacts to it can touch the UI.
+			Microsoft.Maui.Controls.Application.Current?.Dispatcher.Dispatch(() => HandleAppLink(url));
 
 		}
 	}

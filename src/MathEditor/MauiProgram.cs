@@ -66,10 +66,10 @@ public static class MauiProgram
 						// is skipped.
 						if (action == "android.intent.action.VIEW" && url is not null)
 						{
-							Task.Run(() => HandleAppLink(url));
+							Microsoft.Maui.Controls.Application.Current?.Dispatcher.Dispatch(() => HandleAppLink(url));
 						}
 						// Firebase is set up on every activity creation, after the link dispatch
-						// task has been queued.
+						// has been queued.
 						Firebase.FirebaseApp.InitializeApp(activity);
 					});
 				});

@@ -184,8 +184,9 @@ public partial class MathToolbar : ContentView
 			ToolButtonsScroll.Content = _mainButtonsView;
 		}
 
-		// Runs on every binding-context change; keys already present are skipped, so a rerun adds
-		// only new commands.
+		// Runs on every binding-context change; the dictionary is rebuilt, so its copies insert into
+		// the current keyboard.
+		_commandsToButtonsDictionary.Clear();
 		RecursivelyGetCommandToButtonsDictionary();
 	}
 

@@ -48,7 +48,7 @@ public class LibraryService : ILibraryService
     }
     public async Task <IList<LibraryEntity>> GetAll()
     {
-        var result = _tableClient.Query<LibraryEntity>().ToList();
+        var result = await _tableClient.QueryAsync<LibraryEntity>().ToListAsync();
 
         return result;
     }

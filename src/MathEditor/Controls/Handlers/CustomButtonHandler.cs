@@ -27,12 +27,18 @@ namespace Caldarix.MathEditor.Controls.Handlers
                 _defaultColor = (Color)color;
             }
 
-            // The mapper is static and shared by all buttons. Each construction appends one more
-            // TextColor entry.
-            Microsoft.Maui.Handlers.ButtonHandler.Mapper.AppendToMapping("TextColor", OnTextColorMap);
+            // The mapper is static and shared by all buttons, so only the first construction
+            // appends the TextColor entry.
+            if (!_textColorMapped)
+            {
+                _textColorMapped = true;
+                Microsoft.Maui.Handlers.ButtonHandler.Mapper.AppendToMapping("TextColor", OnTextColorMap);
+            }
         }
 
+        static bool _textColorMapped;
         Color _defaultColor;
+        System.ComponentModel.PropertyChangedEventHandler _propertyChanged;
         protected override MaterialButton CreatePlatformView()
         {
             // The base view is built only to borrow its Background drawable.
@@ -66,7 +72,7 @@ namespace Caldarix.MathEditor.Controls.Handlers
             {
                 // Any property change copies the colour across and forces a redraw, because Draw
                 // paints the background itself.
-                b.PropertyChanged += (sender, c) =>
+                b.PropertyChanged += _propertyChanged = (sender, c) =>
                 {
                     platformButton.BackgroundColor = b.BackgroundColor?.ToAndroid() ?? default;
                     platformButton.Invalidate();
@@ -74,6 +80,15 @@ namespace Caldarix.MathEditor.Controls.Handlers
             }
 
             
+        }
+
+        protected override void DisconnectHandler(MaterialButton platformView)
+        {
+            if (VirtualView is CustomButton b)
+            {
+                b.PropertyChanged -= _propertyChanged;
+            }
+            base.DisconnectHandler(platformView);
         }
 
         private void OnTextColorMap(IButtonHandler handler, IButton view)

@@ -117,12 +117,12 @@ namespace Caldarix.MathEditor.Controls.Handlers
                 }
             }
 
-            // Del is checked outside the Down test, so it fires for every Del key event, down and
-            // up alike.
+            // Del is checked outside the Down test, so its key-up is consumed too; only the
+            // key-down deletes.
             if (keyCode == Keycode.Del)
             {
-
-                onDelKeyDown?.Invoke();
+                if (e.Action == KeyEventActions.Down)
+                    onDelKeyDown?.Invoke();
                 return true;
             }
 
