@@ -122,7 +122,9 @@ namespace Caldarix.MathEditor.Controls.Handlers
             if (keyCode == Keycode.Del)
             {
                 if (e.Action == KeyEventActions.Down)
+                {
                     onDelKeyDown?.Invoke();
+                }
                 return true;
             }
 
