@@ -42,7 +42,7 @@ public partial class EditorPage : ContentPage
 
     private MenuItemsXamlMvvmPage _page;
 
-    private LibraryPageViewModel _libaryViewModel;
+    private LibraryPageViewModel _libraryViewModel;
 
     private LibraryPage _libraryPage;
 
@@ -109,11 +109,11 @@ public partial class EditorPage : ContentPage
 
         _page = new(_viewModel);
 
-        _libaryViewModel = _serviceProvider.GetService<LibraryPageViewModel>();
-        _libaryViewModel.LatexInsertFromLibraryEvent += LatexInsertFromLibraryEventHandler;
+        _libraryViewModel = _serviceProvider.GetService<LibraryPageViewModel>();
+        _libraryViewModel.LatexInsertFromLibraryEvent += LatexInsertFromLibraryEventHandler;
 
         _libraryPage = new();
-        _libraryPage.BindingContext = _libaryViewModel;
+        _libraryPage.BindingContext = _libraryViewModel;
 
         _view = new()
         {
@@ -131,7 +131,7 @@ public partial class EditorPage : ContentPage
 
         var editorView = new EditorView(_viewModel, _view, _mathToolbar, _colorPicker, latexFontSize, _serviceProvider);
         editorView.SnapshotCaptured += SnapshotCapturedHandler;
-        editorView.WolframAlfaRequested += OpenWebBrowser;
+        editorView.WolframAlphaRequested += OpenWebBrowser;
         editorView.LatexCopyRequested += LatexCopied;
         editorView.SetAlertDelegates(DisplayMyAlert, DisplayMyPrompt, DisplayMyActionSheet, DisplayMyPromptWithMessage);
 
@@ -205,7 +205,7 @@ public partial class EditorPage : ContentPage
                         await editorView.SaveCaldarixFile();
                         break;
                     case MenuItemsActionType.OpenCaldarix:
-                        await editorView.IsertFromCaldarixFile();
+                        await editorView.InsertFromCaldarixFile();
                         break;
                     default:
                         break;
@@ -293,8 +293,8 @@ public partial class EditorPage : ContentPage
                 break;
             case ActionType.Share:
 
-                var share = Android.App.Application.Context;
-                var outputDir = share.GetExternalFilesDir("Temp").AbsolutePath;
+                var context = Android.App.Application.Context;
+                var outputDir = context.GetExternalFilesDir("Temp").AbsolutePath;
 
                 if (!File.Exists(outputDir))
                 {
@@ -336,7 +336,7 @@ public partial class EditorPage : ContentPage
                 var chooser = Android.Content.Intent.CreateChooser(intent, "Share Image");
                 chooser.AddFlags(Android.Content.ActivityFlags.NewTask);
 
-                share.StartActivity(chooser);
+                context.StartActivity(chooser);
                 break;
             case ActionType.Gallery:
 

@@ -71,7 +71,7 @@ public class EditorView : ContentView
         
 
     public event Action<byte[], ImageType, ActionType> SnapshotCaptured;
-    public event Action<string> WolframAlfaRequested;
+    public event Action<string> WolframAlphaRequested;
     public event Action<string> LatexCopyRequested;
 
     public CustomEditor Entry => _entry;
@@ -267,7 +267,7 @@ public class EditorView : ContentView
         var mathPainter = new MathPainter(fontSize, AntiAlias.Text);
         mathPainter.TextColor = SKColors.Black;
 
-        var settings = new SKColor(0, 0, 0, 153);
+        var selectionColor = new SKColor(0, 0, 0, 153);
 
         _entry = new CustomEditor
         {
@@ -376,7 +376,7 @@ public class EditorView : ContentView
 
         // Set the ScrollView's content
         scrollView.Content = documentLayout;
-        var widthkek = DeviceDisplay.Current.MainDisplayInfo.Width / DeviceDisplay.Current.MainDisplayInfo.Density;
+        var displayWidth = DeviceDisplay.Current.MainDisplayInfo.Width / DeviceDisplay.Current.MainDisplayInfo.Density;
 
 
 
@@ -387,7 +387,7 @@ public class EditorView : ContentView
 
         if (DeviceInfo.Current.Platform == DevicePlatform.Android)
         {
-            _skCanvasView.WidthRequest = widthkek;
+            _skCanvasView.WidthRequest = displayWidth;
         }
 
         _scv.Orientation = ScrollOrientation.Both;
@@ -580,7 +580,7 @@ public class EditorView : ContentView
                 }
                 if (_viewModel.IsDraggingLeftDrop || _viewModel.IsDraggingRightDrop)
                 {
-                    _viewModel.DragDropsOfSelection(new SkiaCanvas(_c), SkiaColorExtensions.FromNative(settings));
+                    _viewModel.DragDropsOfSelection(new SkiaCanvas(_c), SkiaColorExtensions.FromNative(selectionColor));
                 }
 
 
@@ -590,7 +590,7 @@ public class EditorView : ContentView
 
                 if (_viewModel.SelectionMode)
                 {
-                    _viewModel.DrawSelectionRect(new SkiaCanvas(_c), SkiaColorExtensions.FromNative(settings));
+                    _viewModel.DrawSelectionRect(new SkiaCanvas(_c), SkiaColorExtensions.FromNative(selectionColor));
                 }
                 else
                 {
@@ -1049,7 +1049,7 @@ public class EditorView : ContentView
     internal async Task SeeResultsInWolframAlpha()
     {
         var latex = HttpUtility.UrlEncode(_mathToolbar.ViewModel.LaTeX);
-        WolframAlfaRequested?.Invoke("https://www.wolframalpha.com/input/?i=" + latex);
+        WolframAlphaRequested?.Invoke("https://www.wolframalpha.com/input/?i=" + latex);
     }
 
     internal async Task CopyLatexToClipboard()
@@ -1224,7 +1224,7 @@ public class EditorView : ContentView
 
     }
 
-    internal async Task IsertFromCaldarixFile()
+    internal async Task InsertFromCaldarixFile()
     {
         var directory = Path.Combine(
                         Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments),

@@ -48,14 +48,14 @@ public partial class App : Application
 	{
 		this.InitializeComponent();
 		_serviceProvider = serviceProvider;
-		GetStreamFromFile("LatinModernMath-Regular.ttf");
+		LoadMathFont("LatinModernMath-Regular.ttf");
 	}
 
 	/// <summary>
 	/// Reads the math font once per App instance and hands its bytes to Fonts; the filename
 	/// argument is not used, the package file name is fixed.
 	/// </summary>
-	private void GetStreamFromFile(string filename)
+	private void LoadMathFont(string filename)
 	{
 		try
 		{

@@ -104,13 +104,13 @@ public partial class MathToolbar : ContentView
 								{
 									btn = ShallowCopy(btn);
 
-									var keyy = btn.CommandParameter?.ToString();
+									var key = btn.CommandParameter?.ToString();
 
-									if (!string.IsNullOrEmpty(keyy) && !_commandsToButtonsDictionary.ContainsKey(keyy))
+									if (!string.IsNullOrEmpty(key) && !_commandsToButtonsDictionary.ContainsKey(key))
 									{
 										btn.Command = ViewModel.InsertKeyCommand;
 
-										_commandsToButtonsDictionary.Add(keyy, btn);
+										_commandsToButtonsDictionary.Add(key, btn);
 									}
 								}
 							}

@@ -42,14 +42,14 @@ namespace Caldarix.MathEditor.Controls.Handlers
         protected override MaterialButton CreatePlatformView()
         {
             // The base view is built only to borrow its Background drawable.
-            var t = base.CreatePlatformView();
+            var baseView = base.CreatePlatformView();
             return new MyButton(this.Context)
             {
                 IconGravity = MaterialButton.IconGravityTextStart,
                 IconTintMode = Android.Graphics.PorterDuff.Mode.Add,
                 IconTint = Colors.Transparent.ToDefaultColorStateList(),
                 SoundEffectsEnabled = false,
-                Background = t.Background
+                Background = baseView.Background
             };
 
         }
@@ -129,15 +129,15 @@ namespace Caldarix.MathEditor.Controls.Handlers
                 var t = this.Background;
 
                 var appTheme = Microsoft.Maui.Controls.Application.Current.RequestedTheme;
-                var avae = _textColor.ToPlatform();
-                Android.Graphics.Paint tt = new Android.Graphics.Paint();
-                tt.Color = BackgroundColor;
-                tt.StrokeWidth = 2;
-                canvas.DrawRect(new Android.Graphics.Rect(0, 0, Width, Height), tt);
+                var textColor = _textColor.ToPlatform();
+                Android.Graphics.Paint backgroundPaint = new Android.Graphics.Paint();
+                backgroundPaint.Color = BackgroundColor;
+                backgroundPaint.StrokeWidth = 2;
+                canvas.DrawRect(new Android.Graphics.Rect(0, 0, Width, Height), backgroundPaint);
 
                 var paint = new Android.Graphics.Paint();
                 // Alpha shows state: 255 when enabled, 200 while pressed and 100 when disabled.
-                paint.SetARGB(Enabled ? (Pressed ? 200 : 255) : 100, (int)avae.R, (int)avae.G, (int)avae.B);
+                paint.SetARGB(Enabled ? (Pressed ? 200 : 255) : 100, (int)textColor.R, (int)textColor.G, (int)textColor.B);
                 paint.TextSize = TextSize;
                 var d = PaddingTop;
                 paint.SetTypeface(Typeface);

@@ -22,39 +22,39 @@ namespace Caldarix.MathEditor.Controls.Handlers
 
             // One listener per connected editor. Its events route hardware keys to CustomEditor
             // callbacks.
-            var aaa = new OnKeyListener();
+            var keyListener = new OnKeyListener();
 
-            aaa.onDelKeyDown += () =>
+            keyListener.onDelKeyDown += () =>
             {
                 // With the null-conditional calls, every key becomes a no-op when the virtual view
                 // is not a CustomEditor.
                 customEditor?.OnBackspacePressed();
             };
 
-            aaa.onDPadRight += () =>
+            keyListener.onDPadRight += () =>
             {
                 customEditor?.OnShiftRightPressed();
             };
-            aaa.onDPadLeft += () =>
+            keyListener.onDPadLeft += () =>
             {
                 customEditor?.OnShiftLeftPressed();
             };
 
-            aaa.onEnter += () =>
+            keyListener.onEnter += () =>
             {
                 customEditor?.OnEnterPressed();
             };
 
             // Up and Down are consumed with no action, so they never reach the native editor.
-            aaa.onUp += () =>
+            keyListener.onUp += () =>
             {
             };
-            aaa.onDown += () =>
+            keyListener.onDown += () =>
             {
             };
 
             // This replaces any key listener already set on the native view.
-            platformView.SetOnKeyListener(aaa);
+            platformView.SetOnKeyListener(keyListener);
         }
 
 
