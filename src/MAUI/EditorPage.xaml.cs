@@ -117,7 +117,7 @@ public partial class EditorPage : ContentPage
 
         _view = new()
         {
-            BackgroundColor = (Microsoft.Maui.Graphics.Color)_viewModel.BackgroundColor,
+            BackgroundColor = _viewModel.BackgroundColor,
             EnableTouchEvents = false,
             HorizontalOptions = LayoutOptions.Fill,
             VerticalOptions = LayoutOptions.Fill
@@ -349,7 +349,7 @@ public partial class EditorPage : ContentPage
                     return;
                 }
 
-                if ((int)Build.VERSION.SdkInt >= 29)
+                if (Build.VERSION.SdkInt >= BuildVersionCodes.Q)
                 {
                     var _context = Android.App.Application.Context;
                     ContentResolver resolver = Android.App.Application.Context.ContentResolver;

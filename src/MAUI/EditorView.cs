@@ -576,7 +576,7 @@ public class EditorView : ContentView
                 }
                 else
                 {
-                    _c.Clear(_colorPicker?.BackgroundColorSelected ?? SKColor.Parse("#FFFFFFFF"));
+                    _c.Clear(_colorPicker?.BackgroundColorSelected ?? SKColors.White);
                 }
                 if (_viewModel.IsDraggingLeftDrop || _viewModel.IsDraggingRightDrop)
                 {
@@ -930,8 +930,8 @@ public class EditorView : ContentView
 
 
 
-            _timer?.Change(600, -1);
-        }, null, 600, -1);
+            _timer?.Change(600, Timeout.Infinite);
+        }, null, 600, Timeout.Infinite);
     }
     private TaskCompletionSource<SKData> _taskCompletionSourceImageCaptured;
 
@@ -1159,7 +1159,7 @@ public class EditorView : ContentView
         var clearButton = new CustomButton
         {
             Text = "x",
-            TextColor = Color.Parse("red"),
+            TextColor = Colors.Red,
 
         };
         clearButton.Clicked += AiButtonsClearClickedEventHandler;

@@ -112,7 +112,7 @@ public partial class App : Application
 		base.OnAppLinkRequestReceived(uri);
 		// Only a query value "data" equal to "10" acts; a link without that key gives null and is
 		// ignored.
-		if (HttpUtility.ParseQueryString(uri.Query)["data"]?.ToString() == "10")
+		if (HttpUtility.ParseQueryString(uri.Query)["data"] == "10")
 		{
 			Exit();
 		}

@@ -220,8 +220,8 @@ public partial class MathToolbar : ContentView
 		var btn = sender as Button;
 		// A button's SubButtons resource chooses the display: a StackLayout replaces the scroll
 		// content, and a Grid is shown in ToolsGrid instead.
-		var stackLayout = (sender as Button).Resources["SubButtons"] as StackLayout;
-		var grid = (sender as Button).Resources["SubButtons"] as Grid;
+		var stackLayout = btn.Resources["SubButtons"] as StackLayout;
+		var grid = btn.Resources["SubButtons"] as Grid;
 
 		if (stackLayout is not null)
 		{
@@ -355,7 +355,7 @@ public partial class MathToolbar : ContentView
 		if (_soundClickedCount % 2 == 0)
 		{
 			SoundClickedEvent?.Invoke(true);
-			this.VoiceRecordButton.TextColor = Color.Parse("red");
+			this.VoiceRecordButton.TextColor = Colors.Red;
 		}
 		else
 		{

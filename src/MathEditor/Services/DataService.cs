@@ -46,7 +46,7 @@ namespace Caldarix.MathEditor.Services
 
             };
 
-            if ((int)Android.OS.Build.VERSION.SdkInt >= 28)
+            if (Android.OS.Build.VERSION.SdkInt >= Android.OS.BuildVersionCodes.P)
             {
                 menuItemList.Insert(
                     0,

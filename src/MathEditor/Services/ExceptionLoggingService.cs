@@ -44,7 +44,7 @@ public class ExceptionLoggingService : IExceptionLoggingService
         {
             var partitionKey = "exceptions";
             var utcNow = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffffffK");
-            var rowKey = _deviceId + "_" + utcNow.ToString();
+            var rowKey = _deviceId + "_" + utcNow;
 
             var resultEntry = new ExceptionsEntity
             {

@@ -59,7 +59,7 @@ public class LibraryService : ILibraryService
             var partitionKey = "public";
             var rowKey = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(latex)));
 
-            var entity = await _tableClient.GetEntityIfExistsAsync<LibraryEntity>(partitionKey, rowKey.ToString());
+            var entity = await _tableClient.GetEntityIfExistsAsync<LibraryEntity>(partitionKey, rowKey);
 
             if (!entity.HasValue)
             {
@@ -67,7 +67,7 @@ public class LibraryService : ILibraryService
                 var resultEntry = new LibraryEntity
                 {
                     PartitionKey = partitionKey,
-                    RowKey = rowKey.ToString(),
+                    RowKey = rowKey,
                     Title = title,
                     Latex = latex,
                     Image = image,

@@ -49,7 +49,7 @@ public class SettingsService : ISettingsService
         {
             var partitionKey = settingFor.ToString();
             var rowKey = _deviceId ?? "";
-            var key = partitionKey + "_" + rowKey.ToString();
+            var key = partitionKey + "_" + rowKey;
 
             if (_savedSettings.TryGetValue(key, out var  _))
             {

@@ -19,7 +19,7 @@ namespace Caldarix.MathEditor.Controls.Handlers
         public CustomButtonHandler()
         {
             // This text colour is used when the app resources define no Primary entry.
-            _defaultColor = Color.Parse("black");
+            _defaultColor = Colors.Black;
 
             if (Microsoft.Maui.Controls.Application.Current.Resources.TryGetValue("Primary", out var color))
             {
@@ -95,7 +95,7 @@ namespace Caldarix.MathEditor.Controls.Handlers
         {
             // This applies only when a MyButton hosts a CustomButton. A null TextColor falls back
             // to the default.
-            if ((handler.PlatformView as MyButton) is MyButton btn && (view as CustomButton) is CustomButton button)
+            if (handler.PlatformView is MyButton btn && view is CustomButton button)
             {
                 btn.UpdateTextColor(button.TextColor ?? _defaultColor);
 
@@ -137,7 +137,7 @@ namespace Caldarix.MathEditor.Controls.Handlers
 
                 var paint = new Android.Graphics.Paint();
                 // Alpha shows state: 255 when enabled, 200 while pressed and 100 when disabled.
-                paint.SetARGB(Enabled ? (Pressed ? 200 : 255) : 100, (int)textColor.R, (int)textColor.G, (int)textColor.B);
+                paint.SetARGB(Enabled ? (Pressed ? 200 : 255) : 100, textColor.R, textColor.G, textColor.B);
                 paint.TextSize = TextSize;
                 var d = PaddingTop;
                 paint.SetTypeface(Typeface);
@@ -148,7 +148,7 @@ namespace Caldarix.MathEditor.Controls.Handlers
                 paint.AntiAlias = true;
                 // Centres the text bounds. Width 200, text width 80 and Left 2 give x = 58. Height
                 // 100, bounds height 30, Bottom 5 and PaddingTop 4 give baseline 64.
-                canvas.DrawText(Text.ToCharArray(), 0, Text.Length, (float)((Width - rct.Width()) / 2 - rct.Left), (Height + rct.Height()) / 2 - rct.Bottom + d, paint);
+                canvas.DrawText(Text.ToCharArray(), 0, Text.Length, (Width - rct.Width()) / 2 - rct.Left, (Height + rct.Height()) / 2 - rct.Bottom + d, paint);
                 canvas.Restore();
 
             }
