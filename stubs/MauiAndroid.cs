@@ -1,5 +1,5 @@
 // Stands in for MAUI's Android layer: MauiApplication, MauiAppCompatActivity, the Android lifecycle builder
-// (AddAndroid/OnCreate), Platform.CurrentActivity and the compatibility ImageLoaderSourceHandler.
+// (AddAndroid/OnCreate) and Platform.CurrentActivity.
 using Android.App;
 using Android.OS;
 using Android.Runtime;
@@ -99,9 +99,4 @@ namespace Microsoft.Maui.ApplicationModel
 			public static Activity CurrentActivity => Activity.Current;
 		}
 	}
-}
-
-namespace Microsoft.Maui.Controls.Compatibility.Platform.Android
-{
-	public class ImageLoaderSourceHandler { }
 }

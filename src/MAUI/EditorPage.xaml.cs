@@ -283,8 +283,6 @@ public partial class EditorPage : ContentPage
                 File.WriteAllBytes(_file.AbsolutePath, data);
 
                 var clipboard = (Android.Content.ClipboardManager)Android.App.Application.Context.GetSystemService(Android.Content.Context.ClipboardService);
-                var form = new Android.Content.ClipData.Item("text/plain",
-                    "Text or rich content here");
                 var uri = FileProvider.GetUriForFile(Android.App.Application.Context, "com.companyname.caldarix.provider", _file);
                 var clip = Android.Content.ClipData.NewUri(Android.App.Application.Context.ContentResolver, "Caldarix formula", uri);
 
@@ -326,7 +324,6 @@ public partial class EditorPage : ContentPage
 
                 intent.SetType(mimeType);
 
-                var imageSource = new Microsoft.Maui.Controls.Compatibility.Platform.Android.ImageLoaderSourceHandler();
                 var image = new Java.IO.File(file);
                 var photoURI = FileProvider.GetUriForFile(Android.App.Application.Context, "com.companyname.caldarix.provider", image);
 
@@ -351,7 +348,6 @@ public partial class EditorPage : ContentPage
 
                 if (Build.VERSION.SdkInt >= BuildVersionCodes.Q)
                 {
-                    var _context = Android.App.Application.Context;
                     ContentResolver resolver = Android.App.Application.Context.ContentResolver;
 
                     var contentValues = new ContentValues();

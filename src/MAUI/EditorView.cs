@@ -351,31 +351,6 @@ public class EditorView : ContentView
             _viewModel.KeyPress(MathKeyboardInput.MathKeyboardCursorRightCommand, InsertKeyGestures.Default, false);
         };
 
-        // specify the data template for ScrollView items
-        var latexlabel = new Label { Text = "LaTeX = " };
-        var fontRangesLabel = new Label { Text = "Ranges = " };
-        var fontIndex = new Label { Text = "Index = " };
-
-        // specify the layout for ScrollView items
-        var documentLayout = new StackLayout
-        {
-            Orientation = StackOrientation.Horizontal,
-            Children =
-            {
-                latexlabel,
-                fontRangesLabel,
-                fontIndex,
-            }
-        };
-
-        // Create a new ScrollView
-        var scrollView = new ScrollView();
-
-        // Set the ScrollView's orientation
-        scrollView.Orientation = ScrollOrientation.Vertical;
-
-        // Set the ScrollView's content
-        scrollView.Content = documentLayout;
         var displayWidth = DeviceDisplay.Current.MainDisplayInfo.Width / DeviceDisplay.Current.MainDisplayInfo.Density;
 
 
@@ -493,8 +468,6 @@ public class EditorView : ContentView
 
         _mainViews.HorizontalOptions = LayoutOptions.Fill;
         _mainViews.VerticalOptions = LayoutOptions.Fill;
-
-        var isiOS = DeviceInfo.Current.Platform == DevicePlatform.iOS;
 
         Microsoft.Maui.Controls.Grid.SetRow(_scv, 0);
         Microsoft.Maui.Controls.Grid.SetRow(_entry, 1);
@@ -1064,8 +1037,7 @@ public class EditorView : ContentView
 
         caldarixFile.MathList = _viewModel.MathList;
 
-        var fileName = string.Empty;
-        fileName = await _displayMyPrompt("File name", "Enter file name", "Ok", "Cancel");
+        var fileName = await _displayMyPrompt("File name", "Enter file name", "Ok", "Cancel");
         // A cancelled prompt returns null, which equals default for string, so nothing is written.
         if (fileName != default)
         {

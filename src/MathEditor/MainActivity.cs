@@ -46,8 +46,7 @@ public class MainActivity : MauiAppCompatActivity
 	static void HandleAppLink(string url)
 	{
 		// RelativeOrAbsolute accepts any parseable string; bad input is dropped without error.
-		var success = Uri.TryCreate(url, UriKind.RelativeOrAbsolute, out Uri result);
-		if (success)
+		if (Uri.TryCreate(url, UriKind.RelativeOrAbsolute, out Uri result))
 		{
 			// Dispatch the URL to the .NET runtime
 			Microsoft.Maui.Controls.Application.Current?.SendOnAppLinkRequestReceived(result);

@@ -31,8 +31,7 @@ public static class MauiProgram
 	/// </summary>
 	private static void HandleAppLink(string url)
 	{
-		var success = Uri.TryCreate(url, UriKind.RelativeOrAbsolute, out Uri result);
-		if (success)
+		if (Uri.TryCreate(url, UriKind.RelativeOrAbsolute, out Uri result))
 		{
 			// Dispatch the URL to the .NET runtime
 			Microsoft.Maui.Controls.Application.Current?.SendOnAppLinkRequestReceived(result);

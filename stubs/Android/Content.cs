@@ -93,10 +93,8 @@ namespace Android.Content
 		public class Item : Java.Lang.Object
 		{
 			public Item(string text) => Text = text;
-			public Item(string text, string htmlText) : this(text) => HtmlText = htmlText;
 			public Item(Net.Uri uri) => Uri = uri;
 			public string Text { get; }
-			public string HtmlText { get; }
 			public Net.Uri Uri { get; }
 		}
 	}

@@ -6,10 +6,8 @@ public class DeviceInfoService : IDeviceInfoService
 {
     public string GetDeviceID()
     {
-        var deviceId = Android.Provider.Settings.Secure.GetString(
+        return Android.Provider.Settings.Secure.GetString(
             Android.App.Application.Context.ContentResolver,
             Android.Provider.Settings.Secure.AndroidId);
-
-        return deviceId;
     }
 }

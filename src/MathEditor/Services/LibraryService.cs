@@ -48,9 +48,7 @@ public class LibraryService : ILibraryService
     }
     public async Task <IList<LibraryEntity>> GetAll()
     {
-        var result = await _tableClient.QueryAsync<LibraryEntity>().ToListAsync();
-
-        return result;
+        return await _tableClient.QueryAsync<LibraryEntity>().ToListAsync();
     }
     public async Task<bool> SaveToLibraryAsync(string title, string latex, byte[] image)
     {

@@ -126,9 +126,6 @@ namespace Caldarix.MathEditor.Controls.Handlers
 
                 canvas.Save();
 
-                var t = this.Background;
-
-                var appTheme = Microsoft.Maui.Controls.Application.Current.RequestedTheme;
                 var textColor = _textColor.ToPlatform();
                 Android.Graphics.Paint backgroundPaint = new Android.Graphics.Paint();
                 backgroundPaint.Color = BackgroundColor;
@@ -139,7 +136,6 @@ namespace Caldarix.MathEditor.Controls.Handlers
                 // Alpha shows state: 255 when enabled, 200 while pressed and 100 when disabled.
                 paint.SetARGB(Enabled ? (Pressed ? 200 : 255) : 100, textColor.R, textColor.G, textColor.B);
                 paint.TextSize = TextSize;
-                var d = PaddingTop;
                 paint.SetTypeface(Typeface);
 
                 Android.Graphics.Rect rct = new Android.Graphics.Rect();
@@ -148,7 +144,7 @@ namespace Caldarix.MathEditor.Controls.Handlers
                 paint.AntiAlias = true;
                 // Centres the text bounds. Width 200, text width 80 and Left 2 give x = 58. Height
                 // 100, bounds height 30, Bottom 5 and PaddingTop 4 give baseline 64.
-                canvas.DrawText(Text.ToCharArray(), 0, Text.Length, (Width - rct.Width()) / 2 - rct.Left, (Height + rct.Height()) / 2 - rct.Bottom + d, paint);
+                canvas.DrawText(Text.ToCharArray(), 0, Text.Length, (Width - rct.Width()) / 2 - rct.Left, (Height + rct.Height()) / 2 - rct.Bottom + PaddingTop, paint);
                 canvas.Restore();
 
             }
