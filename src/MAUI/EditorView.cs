@@ -34,7 +34,6 @@ using Caldarix.MathEditor;
 using Caldarix.Core.Editor.ML.Wrapper;
 using Caldarix.Core.Serialization.DTOs;
 using Caldarix.MathEditor.Effects;
-using Caldarix.MathEditor.Utils;
 using Microsoft.ML.Data;
 using Caldarix.Core.Rendering.Font;
 
