@@ -278,12 +278,12 @@ public partial class EditorPage : ContentPage
         {
             case ActionType.CopyToClipboard:
 
-                var _imageName = $"output.{imageType.ToString().ToLower()}";
-                var _file = new Java.IO.File(Android.App.Application.Context.GetExternalCacheDirs().First(), _imageName);
-                File.WriteAllBytes(_file.AbsolutePath, data);
+                var imageName = $"output.{imageType.ToString().ToLower()}";
+                var cacheFile = new Java.IO.File(Android.App.Application.Context.GetExternalCacheDirs().First(), imageName);
+                File.WriteAllBytes(cacheFile.AbsolutePath, data);
 
                 var clipboard = (Android.Content.ClipboardManager)Android.App.Application.Context.GetSystemService(Android.Content.Context.ClipboardService);
-                var uri = FileProvider.GetUriForFile(Android.App.Application.Context, "com.companyname.caldarix.provider", _file);
+                var uri = FileProvider.GetUriForFile(Android.App.Application.Context, "com.companyname.caldarix.provider", cacheFile);
                 var clip = Android.Content.ClipData.NewUri(Android.App.Application.Context.ContentResolver, "Caldarix formula", uri);
 
                 clipboard.PrimaryClip = clip;
@@ -379,14 +379,14 @@ public partial class EditorPage : ContentPage
                 }
                 else
                 {
-                    var _outputDir = $"{Android.OS.Environment.GetExternalStoragePublicDirectory(Android.OS.Environment.DirectoryDcim).Path}/Camera/Caldarix";
+                    var cameraDir = $"{Android.OS.Environment.GetExternalStoragePublicDirectory(Android.OS.Environment.DirectoryDcim).Path}/Camera/Caldarix";
 
-                    if (!File.Exists(_outputDir))
+                    if (!File.Exists(cameraDir))
                     {
-                        Directory.CreateDirectory(_outputDir);
+                        Directory.CreateDirectory(cameraDir);
                     }
 
-                    var path = $"{_outputDir}/{System.IO.Path.GetFileName(fileName)}.{imageType.ToString().ToLower()}";
+                    var path = $"{cameraDir}/{System.IO.Path.GetFileName(fileName)}.{imageType.ToString().ToLower()}";
                     File.WriteAllBytes(path, data);
                 }
                 break;
